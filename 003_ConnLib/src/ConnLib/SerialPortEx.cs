@@ -1,0 +1,56 @@
+using System;
+using System.IO.Ports;
+using System.Reflection;
+using Microsoft.Win32.SafeHandles;
+
+namespace ConnLib
+{
+    /// <summary>
+    /// SerialPortEx
+    /// </summary>
+    class SerialPortEx : SerialPort
+    {
+        private SafeFileHandle safeHandle;
+
+        /// <summary>
+        /// Open the serial port and handle the objects.
+        /// </summary>
+        new public void Open()
+        {
+            base.Open();
+            if (this.IsOpen)
+            {
+                FieldInfo fi = this.BaseStream.GetType().GetField("_handle", BindingFlags.NonPublic | BindingFlags.Instance);
+                // the instance is the same in this stream
+                this.safeHandle = (SafeFileHandle)fi.GetValue(this.BaseStream);
+                GC.SuppressFinalize(this.BaseStream);
+            }
+        }
+
+        /// <summary>
+        /// shutdown all character objects
+        /// </summary>
+        new public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// Close the serial port and dispose the objects.
+        /// </summary>
+        new public void Close()
+        {
+            base.Close();
+
+            if (this.safeHandle != null && !this.safeHandle.IsClosed)
+            {
+                this.safeHandle.Close();
+                this.safeHandle.Dispose();
+                this.safeHandle = null;
+            }
+
+            this.Dispose();
+        }
+    }
+}
