@@ -8,7 +8,7 @@ namespace ConnLib
 	/// <summary>
 	/// Common controller
 	/// </summary>
-	public abstract class Controller
+	public abstract partial class Controller
 	{
         #region Public
 
@@ -80,7 +80,7 @@ namespace ConnLib
         {
             if (m_strReceivedMessage.EndsWith("\r") ||
                 m_strReceivedMessage.EndsWith("\n") ||
-                m_strReceivedMessage.EndsWith(EOT))
+                m_strReceivedMessage.EndsWith(EOT, StringComparison.Ordinal))
             {
                 PrintLog.Log("Receive: {0}", m_strReceivedMessage);
 
@@ -196,21 +196,6 @@ namespace ConnLib
             m_isSending = true;
             m_threadSend = new Thread(Send);
             m_threadSend.Start();
-        }
-
-        /// <summary>
-        /// Restore the last command into the commands queue
-        /// </summary>
-        protected virtual void Retry()
-        {
-            // let another thread to wait
-            lock (m_objLock)
-            {
-                // pump the last command into the commands queue
-                m_listCommand.Insert(0, m_strBackupCommand);
-                // clear 
-                m_strBackupCommand = string.Empty;
-            }
         }
 
         #endregion

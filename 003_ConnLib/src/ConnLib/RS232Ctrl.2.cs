@@ -5,35 +5,12 @@ using System.Reflection;
 
 namespace ConnLib
 {
-    public class RS232Ctrl : RS232CtrlBase
-    {
-        protected override SerialPort CreateInstance()
-        {
-            return new SerialPortEx();
-        }
-    }
-
     /// <summary>
     /// Keeps the underlying stream's native handle, taken by reflection, so Close can release it
     /// even if the stream's own close fails.
     /// </summary>
-    public class SerialPortEx : SerialPort
+    public partial class SerialPortEx : SerialPort
     {
-        private SafeFileHandle safeHandle;
-        public new void Open()
-        {
-            base.Open();
-
-            if (this.IsOpen)
-            {
-                // Depends on a private field named "_handle" on the base stream. If the field is
-                // absent, GetValue is called on null and throws.
-                safeHandle = (SafeFileHandle)this.BaseStream.GetType().GetField("_handle", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.BaseStream);
-                // Stops the stream's finalizer, which would otherwise close the port again later.
-                GC.SuppressFinalize(this.BaseStream);
-            }
-        }
-
         public new void Dispose()
         {
             // Call the other Dispose() method and indicate that the

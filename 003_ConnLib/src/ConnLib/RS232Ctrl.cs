@@ -8,19 +8,8 @@ namespace ConnLib
 	/// <summary>
 	/// RS232 controller base
 	/// </summary>
-	public class RS232CtrlBase : Controller
+	public partial class RS232CtrlBase : Controller
 	{
-        #region Protected
-        /// <summary>
-        /// Create a SerialPort object
-        /// </summary>
-        /// <returns></returns>
-        protected virtual SerialPort CreateInstance()
-        {
-            return new SerialPort();
-        }
-        #endregion
-
         #region Protected Override
         /// <summary>
         /// connect the serial port by parameter.
@@ -94,20 +83,6 @@ namespace ConnLib
         }
 
         /// <summary>
-        /// Initialize the instance
-        /// </summary>
-        protected override void Initialize()
-        {
-            // Only create the thread object to send the command to device.
-            m_isSending = true;
-            m_threadSend = new Thread(Send);
-            m_threadSend.Start();
-
-            // Allow to send a command to device. 
-            m_eventCanSendData.Set();
-        }
-
-        /// <summary>
         /// Release relevant resources.
         /// </summary>
         public override void Disconnect()
@@ -148,14 +123,6 @@ namespace ConnLib
                     ChangeConnection(false);
                 }
             }
-        }
-
-        /// <summary>
-        /// The main implement that makes COM not affect main UI thread.
-        /// </summary>
-        protected override void Receive()
-        {
-            throw new NotSupportedException();
         }
 
         /// <summary>
@@ -233,7 +200,7 @@ namespace ConnLib
                             m_strBackupCommand = strCommand;
 
                             // send the command to controller
-                            serialPort.WriteLine(strCommand + Environment.NewLine);
+                            serialPort.Write(strCommand + Environment.NewLine);
                         }
 
                         // minor delay between command messages
@@ -247,13 +214,6 @@ namespace ConnLib
                 ShowError(ex.Message);
             }
         }
-        #endregion
-
-        #region Caching
-        /// <summary>
-        /// the serial port instance
-        /// </summary>
-        protected SerialPort serialPort;
         #endregion
     }
     

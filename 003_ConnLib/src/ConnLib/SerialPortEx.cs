@@ -8,7 +8,7 @@ namespace ConnLib
     /// <summary>
     /// SerialPortEx
     /// </summary>
-    class SerialPortEx : SerialPort
+    public partial class SerialPortEx : SerialPort
     {
         private SafeFileHandle safeHandle;
 
@@ -25,32 +25,6 @@ namespace ConnLib
                 this.safeHandle = (SafeFileHandle)fi.GetValue(this.BaseStream);
                 GC.SuppressFinalize(this.BaseStream);
             }
-        }
-
-        /// <summary>
-        /// shutdown all character objects
-        /// </summary>
-        new public void Dispose()
-        {
-            this.Dispose(true);
-            GC.SuppressFinalize(this);
-        }
-
-        /// <summary>
-        /// Close the serial port and dispose the objects.
-        /// </summary>
-        new public void Close()
-        {
-            base.Close();
-
-            if (this.safeHandle != null && !this.safeHandle.IsClosed)
-            {
-                this.safeHandle.Close();
-                this.safeHandle.Dispose();
-                this.safeHandle = null;
-            }
-
-            this.Dispose();
         }
     }
 }

@@ -10,7 +10,7 @@ namespace ConnLib
     /// <summary>
     /// Telnet controller
     /// </summary>
-    public class TelnetCtrl : Controller
+    public partial class TelnetCtrl : Controller
     {
         #region Public
 
