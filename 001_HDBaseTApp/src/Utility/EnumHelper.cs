@@ -4,14 +4,14 @@ using System.Reflection;
 
 namespace Utility
 {
-    public class EnumHelper
+    public static class EnumHelper
     {
         /// <summary>
         /// Returns the DescriptionAttribute text of the member whose name equals e.ToString(),
         /// otherwise e.ToString() itself. Combined flags or undefined values match no field name,
         /// so they fall through to ToString().
         /// </summary>
-        public static string GetEnumDescription(object e)
+        public static string GetEnumDescription(this object e)
         {
             FieldInfo[] fields = e.GetType().GetFields();
             Type type = e.GetType();
@@ -41,7 +41,7 @@ namespace Utility
         /// match. A null string or a non-enum T throws inside the try, so the result is false with
         /// default(T).
         /// </summary>
-        public static bool EnumTryParse<T>(string strType, out T result)
+        public static bool EnumTryParse<T>(this string strType, out T result)
         {
             result = default(T);
 
