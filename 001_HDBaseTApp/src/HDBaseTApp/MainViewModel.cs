@@ -1292,7 +1292,22 @@ namespace HDBaseTApp
             return bExist;
         }
 
-        public bool CanManualDebug { get; set; }
+        private bool m_bCanManualDebug = false;
+        public bool CanManualDebug
+        {
+            get
+            {
+                return m_bCanManualDebug;
+            }
+            set
+            {
+                if (m_bCanManualDebug == value)
+                    return;
+
+                m_bCanManualDebug = value;
+                OnPropertyChanged("CanManualDebug");
+            }
+        }
         public void SendCommand()
         {
             if (string.IsNullOrEmpty(DebugCommand))
