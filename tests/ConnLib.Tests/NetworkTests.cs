@@ -159,16 +159,25 @@ namespace ConnLib.Tests
         }
 
         [Fact]
-        public void UdpMalformedAddressRaisesError()
+        public void FailedConnectRaisesErrorAndStaysDisconnected()
         {
-            UdpCtrl ctrl = new UdpCtrl();
-            var errors = new BlockingCollection<string>();
-            ctrl.ErrorHandler += (s, m) => errors.Add(m);
+            int port;
+            TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            port = ((IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
 
-            ctrl.Connect("127.0.0.300", 5000);
+            foreach (Controller ctrl in new Controller[] { new TelnetCtrl(), new UdpCtrl() })
+            {
+                var errors = new BlockingCollection<string>();
+                ctrl.ErrorHandler += (s, m) => errors.Add(m);
 
-            Assert.NotNull(Take(errors, 1000));
-            Assert.False(ctrl.IsConnected);
+                // Nothing listens on the telnet port; the UDP address is malformed.
+                ctrl.Connect(ctrl is TelnetCtrl ? "127.0.0.1" : "127.0.0.300", port);
+
+                Assert.NotNull(Take(errors, 1000));
+                Assert.False(ctrl.IsConnected);
+            }
         }
     }
 }

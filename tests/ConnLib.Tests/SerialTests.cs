@@ -115,6 +115,8 @@ namespace ConnLib.Tests
                 pty.Write("02\r\n");
                 Assert.Equal("VerMCU:V1.02\r\n", Take(events));
                 Assert.Equal("Model", pty.ReadLine());
+                pty.Write("Model:HDBT-100 TX" + Controller.EOT);
+                Assert.Equal("Model:HDBT-100 TX" + Controller.EOT, Take(events));
 
                 ctrl.Disconnect();
                 Assert.Equal("state False", Take(events));
@@ -149,6 +151,24 @@ namespace ConnLib.Tests
                 ctrl.Send("Model");
                 Assert.Equal("VerVS", pty.ReadLine());
                 Assert.Equal("VerVS", pty.ReadLine());
+
+                ctrl.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void UnansweredCommandIsDroppedWhenRetryIsOff()
+        {
+            using (PtyPair pty = new PtyPair())
+            {
+                RS232Ctrl ctrl = new RS232Ctrl();
+                ctrl.WaitTimeout = 300;
+                ctrl.Connect(pty.PortName, 115200);
+
+                ctrl.Send("VerVS");
+                ctrl.Send("Model");
+                Assert.Equal("VerVS", pty.ReadLine());
+                Assert.Equal("Model", pty.ReadLine());
 
                 ctrl.Disconnect();
             }
