@@ -137,38 +137,22 @@ namespace ConnLib.Tests
             Assert.False(ctrl.IsConnected);
         }
 
-        [Fact]
-        public void UnansweredCommandIsSentAgainWhenRetryIsOn()
+        [Theory]
+        [InlineData(true, "VerVS")]
+        [InlineData(false, "Model")]
+        public void UnansweredCommandIsSentAgainOnlyWhenRetryIsOn(bool retry, string next)
         {
             using (PtyPair pty = new PtyPair())
             {
                 RS232Ctrl ctrl = new RS232Ctrl();
-                ctrl.EnableRetry = true;
+                ctrl.EnableRetry = retry;
                 ctrl.WaitTimeout = 300;
                 ctrl.Connect(pty.PortName, 115200);
 
                 ctrl.Send("VerVS");
                 ctrl.Send("Model");
                 Assert.Equal("VerVS", pty.ReadLine());
-                Assert.Equal("VerVS", pty.ReadLine());
-
-                ctrl.Disconnect();
-            }
-        }
-
-        [Fact]
-        public void UnansweredCommandIsDroppedWhenRetryIsOff()
-        {
-            using (PtyPair pty = new PtyPair())
-            {
-                RS232Ctrl ctrl = new RS232Ctrl();
-                ctrl.WaitTimeout = 300;
-                ctrl.Connect(pty.PortName, 115200);
-
-                ctrl.Send("VerVS");
-                ctrl.Send("Model");
-                Assert.Equal("VerVS", pty.ReadLine());
-                Assert.Equal("Model", pty.ReadLine());
+                Assert.Equal(next, pty.ReadLine());
 
                 ctrl.Disconnect();
             }
