@@ -9,7 +9,7 @@ namespace ConnLib.Tests
 {
     public class NetworkTests
     {
-        private static T Take<T>(BlockingCollection<T> queue, int timeout = 10000)
+        internal static T Take<T>(BlockingCollection<T> queue, int timeout = 10000)
         {
             T item;
             return queue.TryTake(out item, timeout) ? item : default(T);

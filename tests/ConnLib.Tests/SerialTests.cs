@@ -83,12 +83,6 @@ namespace ConnLib.Tests
 
     public class SerialTests
     {
-        private static string Take(BlockingCollection<string> queue, int timeout = 5000)
-        {
-            string item;
-            return queue.TryTake(out item, timeout) ? item : null;
-        }
-
         [Fact]
         public void ConnectSendReceiveDisconnect()
         {
@@ -101,8 +95,8 @@ namespace ConnLib.Tests
 
                 ctrl.Connect(pty.PortName, 115200);
                 Assert.True(ctrl.IsConnected);
-                Assert.Equal("\r\nWelcome to RS232.\r\n", Take(events));
-                Assert.Equal("state True", Take(events));
+                Assert.Equal("\r\nWelcome to RS232.\r\n", NetworkTests.Take(events));
+                Assert.Equal("state True", NetworkTests.Take(events));
 
                 ctrl.Send("VerMCU");
                 ctrl.Send("Model");
@@ -111,15 +105,15 @@ namespace ConnLib.Tests
                 // The second command waits for the reply to the first.
                 Assert.Null(pty.ReadLine(500));
                 pty.Write("VerMCU:V1.");
-                Assert.Null(Take(events, 300));
+                Assert.Null(NetworkTests.Take(events, 300));
                 pty.Write("02\r\n");
-                Assert.Equal("VerMCU:V1.02\r\n", Take(events));
+                Assert.Equal("VerMCU:V1.02\r\n", NetworkTests.Take(events));
                 Assert.Equal("Model", pty.ReadLine());
                 pty.Write("Model:HDBT-100 TX" + Controller.EOT);
-                Assert.Equal("Model:HDBT-100 TX" + Controller.EOT, Take(events));
+                Assert.Equal("Model:HDBT-100 TX" + Controller.EOT, NetworkTests.Take(events));
 
                 ctrl.Disconnect();
-                Assert.Equal("state False", Take(events));
+                Assert.Equal("state False", NetworkTests.Take(events));
                 Assert.False(ctrl.IsConnected);
             }
         }
@@ -133,7 +127,7 @@ namespace ConnLib.Tests
 
             ctrl.Connect(Path.Combine(Path.GetTempPath(), "no-such-port"), 115200);
 
-            Assert.NotNull(Take(errors, 1000));
+            Assert.NotNull(NetworkTests.Take(errors, 1000));
             Assert.False(ctrl.IsConnected);
         }
 
