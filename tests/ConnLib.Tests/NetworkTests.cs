@@ -45,6 +45,14 @@ namespace ConnLib.Tests
                 writer.Write("Valens local Ver 2.1\r\n");
                 Assert.Equal("Valens local Ver 2.1\r\n", Take(events));
 
+                // An unanswered command on a live but silent link keeps the link up.
+                ctrl.WaitTimeout = 300;
+                ctrl.Send("Model");
+                Assert.Equal("Model", reader.ReadLine());
+                ctrl.Send("VerMCU");
+                Assert.Equal("VerMCU", reader.ReadLine());
+                Assert.True(ctrl.IsConnected);
+
                 ctrl.Disconnect();
                 Assert.Equal("state False", Take(events));
             }
@@ -145,8 +153,13 @@ namespace ConnLib.Tests
             Assert.True(server.IsConnected);
 
             UdpCtrl ctrl = new UdpCtrl();
+            var errors = new BlockingCollection<string>();
+            ctrl.ErrorHandler += (s, m) => errors.Add(m);
             ctrl.Connect("127.0.0.1", port);
+            // A command too long for one datagram fails alone; the next one still goes out.
+            ctrl.Send(new string('x', 70000));
             ctrl.Send("discover");
+            Assert.NotNull(Take(errors));
 
             var (sender, message) = Take(received);
             Assert.Equal("discover\n", message);

@@ -64,7 +64,7 @@ namespace HDBaseTApp
         public static string HDBTMcuPattern = "VerMCU:V(?<version>.*)";
         public static string HDBTValensPattern = "Valens (?<key>.*) Ver (?<version>.*)";
 
-        public static string HDBTPerfPattern = @"(?<type>[A-Z]{2}):(?<chip>\w{2})(?<status>\w{2})(?<cr>\w{8})(?<mse_a>\w{8})(?<mse_b>\w{8})(?<mse_c>\w{8})(?<mse_d>\w{8})(?<mec_a>\w{2})(?<mec_b>\w{2})(?<mec_c>\w{2})(?<mec_d>\w{2})(?<len>\w{2})";
+        public static string HDBTPerfPattern = @"(?<type>[A-Z]{2}):(?<chip>[0-9A-Fa-f]{2})(?<status>[0-9A-Fa-f]{2})(?<cr>[0-9A-Fa-f]{8})(?<mse_a>[0-9A-Fa-f]{8})(?<mse_b>[0-9A-Fa-f]{8})(?<mse_c>[0-9A-Fa-f]{8})(?<mse_d>[0-9A-Fa-f]{8})(?<mec_a>[0-9A-Fa-f]{2})(?<mec_b>[0-9A-Fa-f]{2})(?<mec_c>[0-9A-Fa-f]{2})(?<mec_d>[0-9A-Fa-f]{2})(?<len>[0-9A-Fa-f]{2})";
         #endregion
 
         #region HDBaseT Information
@@ -1807,9 +1807,8 @@ namespace HDBaseTApp
                                 }
 
                                 string strChip = match.Groups["chip"].Value;
-                                // Each field is hexadecimal. Convert.ToUInt32 throws on other
-                                // characters, and \w in the pattern also allows non-hex
-                                // characters.
+                                // Each field is hexadecimal; the pattern matches only hex
+                                // digits, so a line with other characters is skipped.
                                 ChipType chip = (ChipType)Convert.ToUInt32(strChip, 16);
                                 string strStatus = match.Groups["status"].Value;
                                 string strCr = match.Groups["cr"].Value;

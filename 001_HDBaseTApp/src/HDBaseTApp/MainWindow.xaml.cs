@@ -118,10 +118,9 @@ namespace HDBaseTApp
                 // 偵測到裝置出現或移除時 --
                 if ((uint)Win32Constants.WM_DEVICECHANGE == (uint)msg)
                 {
-                    // ToInt32 is used on both parameters, so on a 64-bit process a pointer in
-                    // lParam above 32 bits throws. The catch below logs it instead of letting it
-                    // escape the message hook.
-                    PrintLog.Log("[WM_DEVICECHANGE] wParam={0},lParam={1}", wParam.ToInt32(), lParam.ToInt32());
+                    // lParam is a pointer, so it is logged as 64 bits; wParam holds only the
+                    // event code.
+                    PrintLog.Log("[WM_DEVICECHANGE] wParam={0},lParam={1}", wParam.ToInt32(), lParam.ToInt64());
 
                     switch (wParam.ToInt32())
                     {

@@ -47,7 +47,10 @@ namespace Utility
             {
                 string keyName = @"SYSTEM\CurrentControlSet\Enum\" + pnpID + @"\Device Parameters";
 
-                return Registry.LocalMachine.OpenSubKey(keyName, false).GetValue("PortName").ToString();
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(keyName, false))
+                {
+                    return key.GetValue("PortName").ToString();
+                }
             }
             catch (Exception ex)
             {
@@ -66,27 +69,29 @@ namespace Utility
         {
             try
             {
-                ManagementObjectSearcher ManObjReturn = new ManagementObjectSearcher(
+                using (ManagementObjectSearcher ManObjReturn = new ManagementObjectSearcher(
                     "root\\CIMV2",
                     @"SELECT * FROM Win32_PnPEntity WHERE ClassGuid = ""{4d36e978-e325-11ce-bfc1-08002be10318}"""
-                    );
-
-                int iPortCount = ManObjReturn.Get().Count;
-                string[] strPortNames = new string[iPortCount];
-
-                foreach (var queryObj in ManObjReturn.Get())
+                    ))
+                using (ManagementObjectCollection ManObjCollection = ManObjReturn.Get())
                 {
-                    string strPortName = GetPortNameByID(queryObj["PNPDeviceID"].ToString());
-                    if (!string.IsNullOrEmpty(strPortName))
-                    {
-                        // Length - iPortCount walks 0, 1, 2… because iPortCount drops only when a
-                        // slot is filled.
-                        strPortNames[strPortNames.Length - iPortCount] = strPortName;
-                        iPortCount--;
-                    }
-                }
+                    int iPortCount = ManObjCollection.Count;
+                    string[] strPortNames = new string[iPortCount];
 
-                return strPortNames;
+                    foreach (var queryObj in ManObjCollection)
+                    {
+                        string strPortName = GetPortNameByID(queryObj["PNPDeviceID"].ToString());
+                        if (!string.IsNullOrEmpty(strPortName))
+                        {
+                            // Length - iPortCount walks 0, 1, 2… because iPortCount drops only when a
+                            // slot is filled.
+                            strPortNames[strPortNames.Length - iPortCount] = strPortName;
+                            iPortCount--;
+                        }
+                    }
+
+                    return strPortNames;
+                }
             }
             catch (ManagementException ex)
             {

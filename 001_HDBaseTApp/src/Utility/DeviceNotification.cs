@@ -33,8 +33,15 @@ namespace Utility
             IntPtr devBroadcastDeviceInterfaceBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(devBroadcastDeviceInterface));
             Marshal.StructureToPtr(devBroadcastDeviceInterface, devBroadcastDeviceInterfaceBuffer, true);
             // With DEVICE_NOTIFY_WINDOW_HANDLE, notifications arrive as WM_DEVICECHANGE messages
-            // to that window.
-            return RegisterDeviceNotification(windowHandle, devBroadcastDeviceInterfaceBuffer, Win32Constants.DEVICE_NOTIFY_WINDOW_HANDLE);
+            // to that window. The API copies the filter, so the buffer is freed after the call.
+            try
+            {
+                return RegisterDeviceNotification(windowHandle, devBroadcastDeviceInterfaceBuffer, Win32Constants.DEVICE_NOTIFY_WINDOW_HANDLE);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(devBroadcastDeviceInterfaceBuffer);
+            }
         }
 
         public static void UnregisterUsbDeviceNotification(IntPtr pHandle)

@@ -44,8 +44,15 @@ namespace ConnLib
                 // register a handler to process data received event
                 serialPort.DataReceived += DataReceivedHandler;
 
-                // open the serial port
-                serialPort.Open();
+                // open the serial port, through SerialPortEx's own Open when it is one
+                if (serialPort is SerialPortEx)
+                {
+                    ((SerialPortEx)serialPort).Open();
+                }
+                else
+                {
+                    serialPort.Open();
+                }
 
                 if (serialPort.IsOpen)
                 {
@@ -94,8 +101,15 @@ namespace ConnLib
             {
                 try
                 {
-                    // close the serial port
-                    serialPort.Close();
+                    // close the serial port, through SerialPortEx's own Close when it is one
+                    if (serialPort is SerialPortEx)
+                    {
+                        ((SerialPortEx)serialPort).Close();
+                    }
+                    else
+                    {
+                        serialPort.Close();
+                    }
                 }
                 catch (Exception e)
                 {

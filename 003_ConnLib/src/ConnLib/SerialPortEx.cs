@@ -1,7 +1,7 @@
 using System;
 using System.IO.Ports;
 using System.Reflection;
-using Microsoft.Win32.SafeHandles;
+using System.Runtime.InteropServices;
 
 namespace ConnLib
 {
@@ -10,7 +10,7 @@ namespace ConnLib
     /// </summary>
     public partial class SerialPortEx : SerialPort
     {
-        private SafeFileHandle safeHandle;
+        private SafeHandle safeHandle;
 
         /// <summary>
         /// Open the serial port and handle the objects.
@@ -22,7 +22,7 @@ namespace ConnLib
             {
                 FieldInfo fi = this.BaseStream.GetType().GetField("_handle", BindingFlags.NonPublic | BindingFlags.Instance);
                 // the instance is the same in this stream
-                this.safeHandle = (SafeFileHandle)fi.GetValue(this.BaseStream);
+                this.safeHandle = (SafeHandle)fi.GetValue(this.BaseStream);
                 GC.SuppressFinalize(this.BaseStream);
             }
         }

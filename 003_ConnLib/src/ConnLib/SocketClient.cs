@@ -125,6 +125,9 @@ namespace ConnLib
             catch (Exception e)
             {
                 ShowError(e.Message);
+
+                // close the socket that could not connect
+                ((Socket)iar.AsyncState).Close();
             }
         }
 
@@ -155,6 +158,10 @@ namespace ConnLib
             {
                 ShowError(e.Message);
             }
+
+            // reset the connection state here, since a late callback of this socket must not
+            // reset the state of a newer connection
+            SetConnectionState(false);
         }
 
         /// <summary>
@@ -174,9 +181,6 @@ namespace ConnLib
                     // close socket and destory
                     client.Close();
                     client = null;
-
-                    // reset the connection state
-                    SetConnectionState(false);
                 }
             }
             catch (Exception e)

@@ -95,6 +95,13 @@ namespace ConnLib
             {
                 PrintLog.Log("Exception = {0}", e.Message);
                 ShowError(this, e.Message);
+
+                // release the listener that failed to bind or listen
+                if (this.socketListener != null)
+                {
+                    this.socketListener.Close();
+                    this.socketListener = null;
+                }
             }
         }
 
@@ -108,14 +115,19 @@ namespace ConnLib
             {
                 if (this.socketListener != null) // not null while connecting
                 {
-                    // Get the client object that it will process the data.
-                    Socket client = this.socketListener.EndAccept(iar);
+                    try
+                    {
+                        // Get the client object that it will process the data.
+                        Socket client = this.socketListener.EndAccept(iar);
 
-                    // create a new socket for connecting to client
-                    ConnectClient(client);
-
-                    // recursively accept to connect new client
-                    this.socketListener.BeginAccept(AcceptCallback, this.socketListener);
+                        // create a new socket for connecting to client
+                        ConnectClient(client);
+                    }
+                    finally
+                    {
+                        // recursively accept to connect new client, also after a failed one
+                        this.socketListener.BeginAccept(AcceptCallback, this.socketListener);
+                    }
                 }
             }
             catch (Exception e)
@@ -181,14 +193,20 @@ namespace ConnLib
 
             if (isConnected)
             {
-                this.socketClients.Add(child);
+                lock (this.socketClients)
+                {
+                    this.socketClients.Add(child);
+                }
 
                 // notify to the server that a client has connected
                 ShowConnection(sender, isConnected);
             }
             else
             {
-                this.socketClients.Remove(child);
+                lock (this.socketClients)
+                {
+                    this.socketClients.Remove(child);
+                }
 
                 // notify to the server that the client has disconnected
                 ShowConnection(sender, isConnected);
@@ -260,6 +278,10 @@ namespace ConnLib
             {
                 return;
             }
+            lock (this.socketClients)
+            {
+                this.socketClients.Remove(child);
+            }
             DisconnectClient(child);
         }
 
@@ -270,16 +292,19 @@ namespace ConnLib
         {
             try
             {
-                // release all children if it exists.
-                for (int i = this.ClientCounts - 1; i >= 0; i--)
+                lock (this.socketClients)
                 {
-                    SocketClient child = this.socketClients[i];
+                    // release all children if it exists.
+                    for (int i = this.ClientCounts - 1; i >= 0; i--)
+                    {
+                        SocketClient child = this.socketClients[i];
 
-                    // release a handle child
-                    DisconnectClient(child);
+                        // release a handle child
+                        DisconnectClient(child);
 
-                    // remove a child to disable sending message
-                    this.socketClients.Remove(child);
+                        // remove a child to disable sending message
+                        this.socketClients.Remove(child);
+                    }
                 }
             }
             catch (Exception e)
@@ -393,11 +418,14 @@ namespace ConnLib
                 return;
             }
 
-            foreach (SocketClient client in this.socketClients)
+            lock (this.socketClients)
             {
-                if (client.IsConnected)
+                foreach (SocketClient client in this.socketClients)
                 {
-                    client.Send(msg, -1);
+                    if (client.IsConnected)
+                    {
+                        client.Send(msg, -1);
+                    }
                 }
             }
         }

@@ -291,7 +291,8 @@ namespace ConnLib
             {
                 PrintLog.Log("[CommandDeliver] SocketException = {0} ({1})", ex.Message, ex.ErrorCode);
 
-                connected = true;
+                // a peek that times out finds a peer that is alive but silent
+                connected = (ex.SocketErrorCode != SocketError.TimedOut);
             }
 
             return (!connected);

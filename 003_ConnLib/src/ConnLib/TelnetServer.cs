@@ -95,14 +95,19 @@ namespace ConnLib
             {
                 if (this.telnetListener != null) // not null while connecting
                 {
-                    // Get the client object that it will process the data.
-                    TcpClient client = this.telnetListener.EndAcceptTcpClient(iar);
+                    try
+                    {
+                        // Get the client object that it will process the data.
+                        TcpClient client = this.telnetListener.EndAcceptTcpClient(iar);
 
-                    // create a new socket for connecting to client
-                    ConnectClient(client);
-
-                    // recursively accept to connect new client
-                    this.telnetListener.BeginAcceptTcpClient(AcceptCallback, this.telnetListener);
+                        // create a new socket for connecting to client
+                        ConnectClient(client);
+                    }
+                    finally
+                    {
+                        // recursively accept to connect new client, also after a failed one
+                        this.telnetListener.BeginAcceptTcpClient(AcceptCallback, this.telnetListener);
+                    }
                 }
             }
             catch (Exception e)
@@ -168,14 +173,20 @@ namespace ConnLib
 
             if (isConnected)
             {
-                this.telnetClients.Add(child);
+                lock (this.telnetClients)
+                {
+                    this.telnetClients.Add(child);
+                }
 
                 // notify to the server that a client has connected
                 ShowConnection(sender, isConnected);
             }
             else
             {
-                this.telnetClients.Remove(child);
+                lock (this.telnetClients)
+                {
+                    this.telnetClients.Remove(child);
+                }
 
                 // notify to the server that the client has disconnected
                 ShowConnection(sender, isConnected);
@@ -247,6 +258,10 @@ namespace ConnLib
             {
                 return;
             }
+            lock (this.telnetClients)
+            {
+                this.telnetClients.Remove(child);
+            }
             DisconnectClient(child);
         }
 
@@ -261,11 +276,14 @@ namespace ConnLib
                 return;
             }
 
-            foreach (TelnetCtrl telChld in this.telnetClients)
+            lock (this.telnetClients)
             {
-                if (telChld.IsConnected)
+                foreach (TelnetCtrl telChld in this.telnetClients)
                 {
-                    telChld.Send(msg, -1);
+                    if (telChld.IsConnected)
+                    {
+                        telChld.Send(msg, -1);
+                    }
                 }
             }
         }
@@ -277,16 +295,19 @@ namespace ConnLib
         {
             try
             {
-                // release all children if it exists.
-                for (int i = this.ClientCounts - 1; i >= 0; i--)
+                lock (this.telnetClients)
                 {
-                    TelnetCtrl child = this.telnetClients[i];
+                    // release all children if it exists.
+                    for (int i = this.ClientCounts - 1; i >= 0; i--)
+                    {
+                        TelnetCtrl child = this.telnetClients[i];
 
-                    // release a handle child
-                    DisconnectClient(child);
+                        // release a handle child
+                        DisconnectClient(child);
 
-                    // remove a child to disable sending message
-                    this.telnetClients.Remove(child);
+                        // remove a child to disable sending message
+                        this.telnetClients.Remove(child);
+                    }
                 }
             }
             catch (Exception e)

@@ -118,9 +118,10 @@ namespace ConnLib
 
         protected override void Send()
         {
-            try
+            // a failed send is reported, and the next command is still sent
+            while (m_isSending)
             {
-                while (m_isSending)
+                try
                 {
                     string strCommand = PopCommand();
 
@@ -129,14 +130,14 @@ namespace ConnLib
                         byte[] byteData = Encoding.GetEncoding(ANSI_CODEPAGE).GetBytes(strCommand + Environment.NewLine);
                         udpClient.Send(byteData, byteData.Length, ipRemoteEndPoint);
                     }
-
-                    Thread.Sleep(100);
                 }
-            }
-            catch (Exception e)
-            {
-                Log.PrintLog.Log("[CommandDeliver] Exception = {0}", e.Message);
-                ShowError(e.Message);
+                catch (Exception e)
+                {
+                    Log.PrintLog.Log("[CommandDeliver] Exception = {0}", e.Message);
+                    ShowError(e.Message);
+                }
+
+                Thread.Sleep(100);
             }
         }
 

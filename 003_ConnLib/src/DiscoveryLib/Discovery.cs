@@ -85,8 +85,8 @@ namespace DiscoveryLib
             if (m_oServer != null && !m_oServer.IsConnected)
             {
                 // The server binds only the local listen port; replies come back to this port, not
-                // to the send port.
-                m_oServer.Connect(m_nListenPort);
+                // to the send port. A multicast server also joins the host address as its group.
+                m_oServer.Connect(m_strHostAddr, m_nListenPort);
             }
 
             if (m_oClient != null && !m_oClient.IsConnected)
