@@ -277,14 +277,14 @@ namespace ConnLib
 
         private bool CheckConnected()
         {
-            bool connected = false;
+            bool disconnected = false;
             Byte[] data = new Byte[1];
 
             try
             {
                 if (telnetClient.Connected)
                 {
-                    connected = (telnetClient.Client.Receive(data, SocketFlags.Peek) == 0);
+                    disconnected = (telnetClient.Client.Receive(data, SocketFlags.Peek) == 0);
                 }
             }
             catch (SocketException ex)
@@ -292,10 +292,10 @@ namespace ConnLib
                 PrintLog.Log("[CommandDeliver] SocketException = {0} ({1})", ex.Message, ex.ErrorCode);
 
                 // a peek that times out finds a peer that is alive but silent
-                connected = (ex.SocketErrorCode != SocketError.TimedOut);
+                disconnected = (ex.SocketErrorCode != SocketError.TimedOut);
             }
 
-            return (!connected);
+            return (!disconnected);
         }
 
         private Byte[] KeepAlive(int onOff, int keepAliveTime, int keepAliveInterval)

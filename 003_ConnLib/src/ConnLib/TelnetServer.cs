@@ -278,11 +278,11 @@ namespace ConnLib
 
             lock (this.telnetClients)
             {
-                foreach (TelnetCtrl telChld in this.telnetClients)
+                foreach (TelnetCtrl child in this.telnetClients)
                 {
-                    if (telChld.IsConnected)
+                    if (child.IsConnected)
                     {
-                        telChld.Send(msg, -1);
+                        child.Send(msg, -1);
                     }
                 }
             }

@@ -113,7 +113,7 @@ namespace ConnLib
         {
             udpClient.Client.Close();
 
-            Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
+            Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
             socket.Bind(localEndPoint);
             udpClient.Client = socket;
