@@ -905,7 +905,7 @@ namespace HDBaseTApp
             {
                 PrintLog.Log("[RefreshDevice] DBT_DEVTYP_PORT");
 
-                if(devname.Equals(ComPort) && (AT_VS_CMD.UPDATE_ALL == (AT_VS_CMD)m_eCurCommand) &&
+                if(devname.Equals(ComPort) && (AT_VS_CMD.UPDATE_ALL == m_eCurCommand) &&
                     (FWUpdateMsg.IDLE < m_eCurUpdate) && (FWUpdateMsg.SUCCEED > m_eCurUpdate) && !Convert.ToBoolean(DeviceUpdateState.DISK_MODE & m_eUpdateState))
                 {
                     PrintLog.Log("[RefreshDevice] It's update state");
@@ -969,7 +969,7 @@ namespace HDBaseTApp
 
                 // Volume events drive the disk side of the update. The drive letter is kept so
                 // that only the same drive's removal or return is acted on.
-                if (AT_VS_CMD.UPDATE_ALL == (AT_VS_CMD)m_eCurCommand && ((FWUpdateMsg.IDLE < m_eCurUpdate) && (FWUpdateMsg.SUCCEED > m_eCurUpdate)))
+                if (AT_VS_CMD.UPDATE_ALL == m_eCurCommand && ((FWUpdateMsg.IDLE < m_eCurUpdate) && (FWUpdateMsg.SUCCEED > m_eCurUpdate)))
                 {
                     PrintLog.Log("[RefreshDevice] It's update state");
                     
@@ -1027,7 +1027,7 @@ namespace HDBaseTApp
         private string m_strUpdateDrive = string.Empty;
         private AutoResetEvent m_evConnect = new AutoResetEvent(false);
 
-        System.Enum m_eCurCommand = AT_VS_CMD.IDLE;
+        AT_VS_CMD m_eCurCommand = AT_VS_CMD.IDLE;
         private AutoResetEvent m_evCommand = new AutoResetEvent(false);
         private AutoResetEvent m_evUpdate = new AutoResetEvent(false);
         private Stopwatch m_swMonitor = new Stopwatch();
@@ -1137,15 +1137,15 @@ namespace HDBaseTApp
 
         private bool Initialize()
         {
-            if (AT_VS_CMD.HDBT_PERF_START == (AT_VS_CMD)m_eCurCommand)
+            if (AT_VS_CMD.HDBT_PERF_START == m_eCurCommand)
             {
                 SetCommand(AT_VS_CMD.HDBT_PERF_STOP);
             }
-            else if (AT_VS_CMD.DEBUG_ON == (AT_VS_CMD)m_eCurCommand)
+            else if (AT_VS_CMD.DEBUG_ON == m_eCurCommand)
             {
                 SetCommand(AT_VS_CMD.DEBUG_OFF);
             }
-            else if (AT_VS_CMD.UPDATE_ALL == (AT_VS_CMD)m_eCurCommand)
+            else if (AT_VS_CMD.UPDATE_ALL == m_eCurCommand)
             {
                 SetCommand(AT_VS_CMD.TYPE);
             }
@@ -1218,7 +1218,7 @@ namespace HDBaseTApp
 
             // During UPDATE_ALL the device drops off the port on purpose. The title, the type and
             // the update message are kept, because the update handlers still branch on HDBTType.
-            if (AT_VS_CMD.UPDATE_ALL != (AT_VS_CMD)m_eCurCommand)
+            if (AT_VS_CMD.UPDATE_ALL != m_eCurCommand)
             {
                 Title = string.Empty;
                 HDBTType = HDBaseTType.Unknown;
@@ -1677,7 +1677,7 @@ namespace HDBaseTApp
             }
 
             PrintLog.Log("[AnalyzeInfo] type = {0}", m_eCurCommand.ToString());
-            switch ((AT_VS_CMD)m_eCurCommand)
+            switch (m_eCurCommand)
             {
                 case AT_VS_CMD.TYPE:
                     {

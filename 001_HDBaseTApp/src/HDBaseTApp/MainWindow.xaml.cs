@@ -116,7 +116,7 @@ namespace HDBaseTApp
             try
             {
                 // 偵測到裝置出現或移除時 --
-                if ((uint)Win32Constants.WM_DEVICECHANGE == (uint)msg)
+                if (Win32Constants.WM_DEVICECHANGE == msg)
                 {
                     // lParam is a pointer, so it is logged as 64 bits; wParam holds only the
                     // event code.
@@ -124,21 +124,21 @@ namespace HDBaseTApp
 
                     switch (wParam.ToInt32())
                     {
-                        case (int)Win32Constants.DBT_DEVICEARRIVAL:     // 裝置出現事件
+                        case Win32Constants.DBT_DEVICEARRIVAL:     // 裝置出現事件
                         {
                             PrintLog.Log("[WM_DEVICECHANGE] DBT_DEVICEARRIVAL");
                             OnDeviceChanged(true, lParam);
                             break;
                         }
 
-                        case (int)Win32Constants.DBT_DEVICEREMOVECOMPLETE:  // 裝置移除事件
+                        case Win32Constants.DBT_DEVICEREMOVECOMPLETE:  // 裝置移除事件
                         {
                             PrintLog.Log("[WM_DEVICECHANGE] DBT_DEVICEREMOVECOMPLETE");
                             OnDeviceChanged(false, lParam);
                             break;
                         }
 
-                        case (int)Win32Constants.DBT_DEVNODES_CHANGED:      // 裝置列舉有異動
+                        case Win32Constants.DBT_DEVNODES_CHANGED:      // 裝置列舉有異動
                         {
                             PrintLog.Log("[WM_DEVICECHANGE] DBT_DEVNODES_CHANGED");
                             break;
@@ -243,7 +243,7 @@ namespace HDBaseTApp
             Nullable<bool> result = dialog.ShowDialog();
             // ShowDialog returns null or false when the dialog is cancelled. Only true stores the
             // path.
-            if ((result == true) && (result.Value == true))
+            if (result == true)
             {
                 m_vmMain.FWFilePath = dialog.FileName;
             }
@@ -257,7 +257,7 @@ namespace HDBaseTApp
             dialog.Filter = "Text File | *.txt";
 
             Nullable<bool> result = dialog.ShowDialog();
-            if ((result == true) && (result.Value == true))
+            if (result == true)
             {
                 // CreateText overwrites an existing file. WriteLine adds a trailing newline after
                 // the log.
@@ -330,7 +330,7 @@ namespace HDBaseTApp
         {
             // 61440 is SC_SIZE. Adding the direction value to it makes the system run its own
             // sizing loop from that edge, which is how this borderless window gets resized.
-            Utility.Win32Functions.SendMessage(GetHwndSource().Handle, Win32Constants.WM_SYSCOMMAND,
+            Win32Functions.SendMessage(GetHwndSource().Handle, Win32Constants.WM_SYSCOMMAND,
                 (IntPtr)(61440 + (int)direction), IntPtr.Zero);
         }
         /// <summary>
