@@ -1,4 +1,5 @@
 using ConnLib;
+using ConnLib.Param;
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -900,8 +901,7 @@ namespace HDBaseTApp
             if (string.IsNullOrEmpty(devname))
                 return;
 
-            // DBT_DEVTYP_PORT
-            if (3u == type)
+            if ((uint)Win32Constants.BroadcastType.DBT_DEVTYP_PORT == type)
             {
                 PrintLog.Log("[RefreshDevice] DBT_DEVTYP_PORT");
 
@@ -962,8 +962,7 @@ namespace HDBaseTApp
                     }
                 }
             }
-            // DBT_DEVTYP_VOLUME
-            else if (2u == type)
+            else if ((uint)Win32Constants.BroadcastType.DBT_DEVTYP_VOLUME == type)
             {
                 PrintLog.Log("[RefreshDevice] DBT_DEVTYP_VOLUME");
 
@@ -1117,7 +1116,7 @@ namespace HDBaseTApp
                 m_oController = new RS232Ctrl();
                 m_oController.ReceiverHandler += OnReceiveMessage;
                 m_oController.ConnectionHandler += OnConnectionChanged;
-                m_oController.Connect(ComPort, 115200);
+                m_oController.Connect(ComPort, (int)BAUD_RATE.RATE_115200);
 
                 // wait event
                 m_evConnect.WaitOne(60000);
