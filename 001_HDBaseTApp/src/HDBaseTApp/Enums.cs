@@ -1,9 +1,4 @@
 using System.ComponentModel;
-using System.Windows;
-
-using ConnLib;
-using Utility;
-using HDBaseTApp;
 
 namespace HDBaseTApp
 {    

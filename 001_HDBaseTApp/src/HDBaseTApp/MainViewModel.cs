@@ -1350,7 +1350,7 @@ namespace HDBaseTApp
         {
             // Clears the reply counter that the retry logic and the multi-line parsers rely on.
             // The retry happens only once per command, while the counter is still zero.
-            m_nReceivedFlag = 0;
+            m_nReceivedCount = 0;
             m_eCurCommand = cmd;
 
             switch (cmd)
@@ -1657,7 +1657,7 @@ namespace HDBaseTApp
 
         #region Analysis
         public static string[] HDBTCmdErrPattern = new string[] { "Command FAILED", "Command Aborted" };
-        private long m_nReceivedFlag = 0;
+        private long m_nReceivedCount = 0;
         private void AnalyzeMessage(string msg)
         {
             PrintLog.Log("[AnalyzeInfo] +");
@@ -1668,11 +1668,11 @@ namespace HDBaseTApp
 
             // filter error message, resend the command
             bool isCmdError = HDBTCmdErrPattern.Any(err => parts.Contains(err, StringComparer.OrdinalIgnoreCase));
-            if (isCmdError && m_nReceivedFlag == 0)
+            if (isCmdError && m_nReceivedCount == 0)
             {
                 PrintLog.Log("[AnalyzeInfo] retry");
                 SendCommand(m_eCurCommand);
-                m_nReceivedFlag++;
+                m_nReceivedCount++;
             }
 
             PrintLog.Log("[AnalyzeInfo] type = {0}", m_eCurCommand.ToString());
@@ -1769,8 +1769,8 @@ namespace HDBaseTApp
                                 // Two Valens lines are expected, local and remote. The waiter is
                                 // released only once both have arrived. Lines with another key, or
                                 // with an unknown unit type, are skipped without counting.
-                                m_nReceivedFlag++;
-                                if (2 == m_nReceivedFlag)
+                                m_nReceivedCount++;
+                                if (2 == m_nReceivedCount)
                                 {
                                     m_evCommand.Set();
                                 }
@@ -1857,16 +1857,16 @@ namespace HDBaseTApp
                                     string.Format("type = {0}, chip = {1}, status = [{2} | {3} | {4}], cr = [{5} | {6}], len = {7}, ", type.ToString(), chip, bIsHDBTLinkOn, bIsHDMI5VOn, bIsHPDOn, nTMDSClock, VideoBER, nCableLength) +
                                     string.Format("mse_a = {0}, mse_b = {1}, mse_c = {2}, mse_d = {3}", MSEPairA, MSEPairB, MSEPairC, MSEPairD));
 
-                                m_nReceivedFlag++;
+                                m_nReceivedCount++;
                                 // The test results are refreshed once, on the second stream line.
                                 // After that, every second line adds a chart sample.
-                                if (2 == m_nReceivedFlag)
+                                if (2 == m_nReceivedCount)
                                 {
                                     // update test result
                                     RefreshTestPropertys();
                                 }
 
-                                if (m_nReceivedFlag % 2 == 0)
+                                if (m_nReceivedCount % 2 == 0)
                                 {
                                     SetMonitorValue();
                                 }    

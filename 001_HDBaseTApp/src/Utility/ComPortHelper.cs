@@ -1,7 +1,6 @@
 using System;
 using System.Management;
 using Microsoft.Win32;
-using Utility;
 using System.Text.RegularExpressions;
 
 namespace Utility

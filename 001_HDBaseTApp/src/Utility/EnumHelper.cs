@@ -14,7 +14,6 @@ namespace Utility
         public static string GetEnumDescription(this object e)
         {
             FieldInfo[] fields = e.GetType().GetFields();
-            Type type = e.GetType();
             foreach (FieldInfo f in fields)
             {
                 if (f.Name != e.ToString())
